@@ -4,7 +4,6 @@ using System.Linq;
 using System.ServiceProcess;
 using System.IO;
 using Rnwood.SmtpServer;
-using Rnwood.SmtpServer.Extensions.Auth;
 
 using System.Data;
 using System.Diagnostics;
@@ -134,7 +133,7 @@ namespace smtpRelay
                 }
 
                 string filename;
-                if (e.Message.To[0].IndexOf("@") > 1)
+                if (e.Message.To[0].IndexOf("@") > 0)
                     filename= SpoolDir + DateTime.Now.Ticks.ToString() + ".eml";
                 else
                     filename= SpoolDir + DateTime.Now.Ticks.ToString() + "%--%" + PlainName(e.Message.To[0]) + ".eml";
@@ -346,12 +345,12 @@ namespace smtpRelay
                         if (i > 0)
                             mn.To = mn.To + ";";
 
-                        if ((rxmsg.To[i].Address.IndexOf(Properties.Settings.Default.ArchiveDomain) > 1) && Properties.Settings.Default.ArchiveDomain.Trim().Length > 4)
+                        if ((rxmsg.To[i].Address.IndexOf(Properties.Settings.Default.ArchiveDomain) > 0) && Properties.Settings.Default.ArchiveDomain.Trim().Length > 4)
                         {
                             ArchivePath = Properties.Settings.Default.ArchiveRootPath + "\\" +  PlainName(rxmsg.To[i].Address.Split('@')[0]) + '\\';
                             ArchiveMsg = true;
                         }
-                        else if (rxmsg.To[i].Address.IndexOf("@") > 1)
+                        else if (rxmsg.To[i].Address.IndexOf("@") > 0)
                         {
                             mn.To = mn.To + rxmsg.To[i].Address;
                         }
@@ -432,6 +431,7 @@ namespace smtpRelay
                 {
                     if (mn.To.ToString().Trim().Length > 3)
                     {
+                        System.Web.Mail.SmtpMail.SmtpServer = SMTPfile.IniReadValue("smtp", "host");
                         System.Web.Mail.SmtpMail.Send(mn);
                         Log("message sent to " + mn.To + " using server " + SMTPfile.IniReadValue("smtp", "host"));
                     }
