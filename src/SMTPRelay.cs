@@ -264,7 +264,7 @@ namespace smtpRelay
                         {
                             s = tmpd + PlainName(info.ContentType.Parameters["name"].ToString().ToLower());
                         }
-                        else if(info.ContentDisposition.FileName.ToString() != "")
+                        else if(!String.IsNullOrEmpty(info.ContentDisposition.FileName))
                         {
                             s = tmpd + PlainName(info.ContentDisposition.FileName.ToString().ToLower());
                         }

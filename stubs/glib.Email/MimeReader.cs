@@ -40,7 +40,7 @@ namespace glib.Email
                 {
                     attachment.ContentType.Name = part.ContentType.Name;
                 }
-                attachment.ContentDisposition.FileName = part.ContentDisposition.FileName ?? "";
+                attachment.ContentDisposition.FileName = part.ContentDisposition.FileName;
                 mail.Attachments.Add(attachment);
             }
             return mail;
