@@ -154,7 +154,8 @@ namespace smtpRelay
 
         protected override void OnStop()
         {
-            SmtpServer1.Stop();
+            if (SmtpServer1 != null)
+                SmtpServer1.Stop();
             backgroundWorker1.CancelAsync();
         }
 
@@ -281,17 +282,19 @@ namespace smtpRelay
                                 File.Delete(s);
                             }
 
-                            FileStream fs = new FileStream(s, FileMode.Create);
-                            BinaryReader r = new BinaryReader(info.ContentStream);
-                            byte[] oBytes = new byte[1024];
-                            int nWrittenBytes = 0;
-                            while ((nWrittenBytes = r.Read(oBytes, 0, oBytes.Length)) > 0)
+                            using (FileStream fs = new FileStream(s, FileMode.Create))
+                            using (BinaryReader r = new BinaryReader(info.ContentStream))
                             {
-                                fs.Write(oBytes, 0, nWrittenBytes);
+                                byte[] oBytes = new byte[1024];
+                                int nWrittenBytes = 0;
+                                while ((nWrittenBytes = r.Read(oBytes, 0, oBytes.Length)) > 0)
+                                {
+                                    fs.Write(oBytes, 0, nWrittenBytes);
+                                }
+                                r.Close();
+                                fs.Flush();
+                                fs.Close();
                             }
-                            r.Close();
-                            fs.Flush();
-                            fs.Close();
                         }
                     }
                 }
@@ -411,8 +414,9 @@ namespace smtpRelay
                                 if (File.Exists(ArchivePath + fileInfo.Name))
                                 {
                                     
-                                    File.Copy(fileInfo.FullName, ArchivePath + fileInfo.Name.Replace(fileInfo.Extension, "") + "-" + DateTime.Now.Ticks.ToString() + fileInfo.Extension);
-                                    Log("Archive " + ArchivePath + fileInfo.Name.Replace(fileInfo.Extension, "") + "-" + DateTime.Now.Ticks.ToString() + fileInfo.Extension);
+                                    string ArchiveFile = ArchivePath + fileInfo.Name.Replace(fileInfo.Extension, "") + "-" + DateTime.Now.Ticks.ToString() + fileInfo.Extension;
+                                    File.Copy(fileInfo.FullName, ArchiveFile);
+                                    Log("Archive " + ArchiveFile);
                                     arrSentMsgs.Add(EmlFile);
                                 }
                                 else
@@ -684,6 +688,7 @@ namespace smtpRelay
             System.Threading.Thread.Sleep(200);
             for (iRetryCount = 1; iRetryCount <= 100; iRetryCount++)
             {
+                f.Refresh();
                 if (f.Length == lastLen & f.Length > 0)
                 {
                     break;
@@ -760,6 +765,7 @@ namespace smtpRelay
         /// Write string array to log file
         /// </summary>
         /// <param name="content"></param>	
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void WriteToFile(string[] content)
         {
             try
