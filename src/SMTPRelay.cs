@@ -263,11 +263,11 @@ namespace smtpRelay
                     {
                         if (info.ContentType.Parameters.ContainsKey("name"))
                         {
-                            s = tmpd + PlainName(info.ContentType.Parameters["name"].ToString().ToLower());
+                            s = tmpd + PlainName(info.ContentType.Parameters["name"].ToLower());
                         }
                         else if(!String.IsNullOrEmpty(info.ContentDisposition.FileName))
                         {
-                            s = tmpd + PlainName(info.ContentDisposition.FileName.ToString().ToLower());
+                            s = tmpd + PlainName(info.ContentDisposition.FileName.ToLower());
                         }
                         else
                         {
@@ -433,7 +433,7 @@ namespace smtpRelay
 
                 if (mn.To != null)
                 {
-                    if (mn.To.ToString().Trim().Length > 3)
+                    if (mn.To.Trim().Length > 3)
                     {
                         System.Web.Mail.SmtpMail.SmtpServer = SMTPfile.IniReadValue("smtp", "host");
                         System.Web.Mail.SmtpMail.Send(mn);
@@ -757,7 +757,7 @@ namespace smtpRelay
         {
             foreach (string s in content)
             {
-                EventLog.WriteEntry(this.ServiceName, (PrepareLine(s)), EventLogEntryType.Information, 0);
+                EventLog.WriteEntry(this.ServiceName, PrepareLine(s), EventLogEntryType.Information, 0);
             }
         }
 
