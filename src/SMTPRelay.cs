@@ -169,8 +169,7 @@ namespace smtpRelay
 
                     
                     DirectoryInfo sd = new DirectoryInfo(SpoolDir);
-                    FileInfo[] ResultFiles;
-                    ResultFiles = sd.GetFiles("*.eml");
+                    FileInfo[] ResultFiles = sd.GetFiles("*.eml");
 
                     foreach (FileInfo f in ResultFiles)
                     {
@@ -683,8 +682,7 @@ namespace smtpRelay
 
             //following blocks ensures that the file under current process does not has any data write activity...  
             FileInfo f = new FileInfo(sFileName);
-            long lastLen = 0;
-            lastLen = f.Length;
+            long lastLen = f.Length;
             System.Threading.Thread.Sleep(200);
             for (iRetryCount = 1; iRetryCount <= 100; iRetryCount++)
             {
@@ -723,7 +721,7 @@ namespace smtpRelay
                     fsFileStream.Close();
                 }
 
-                catch (Exception ex)
+                catch
                 {
                     System.Threading.Thread.Sleep(1000);//wait for 1 second to retry the next time
 
@@ -799,8 +797,7 @@ namespace smtpRelay
         {
             if(line.IndexOf("\n") > 1)
             {
-                DateTime d = DateTime.Now;
-            return d.ToString(nfo) + ": " + line;
+                return DateTime.Now.ToString(nfo) + ": " + line;
             }
             else
             {
