@@ -395,35 +395,30 @@ namespace smtpRelay
                     AttFiles = AttFilesDir.GetFiles("*.*");
                     foreach (FileInfo fileInfo in AttFiles)
                     {
-                        {
-                            System.Web.Mail.MailAttachment att = new System.Web.Mail.MailAttachment(fileInfo.FullName);
-                            mn.Attachments.Add(att);
-                        }
+                        System.Web.Mail.MailAttachment att = new System.Web.Mail.MailAttachment(fileInfo.FullName);
+                        mn.Attachments.Add(att);
                     }
 
                     if (ArchiveMsg)
                     {
                         foreach (FileInfo fileInfo in AttFiles)
                         {
+                            if (!Directory.Exists(ArchivePath))
                             {
-                                if (!Directory.Exists(ArchivePath))
-                                {
-                                    Directory.CreateDirectory(ArchivePath);
-                                }
-                                if (File.Exists(ArchivePath + fileInfo.Name))
-                                {
-                                    
-                                    string ArchiveFile = ArchivePath + fileInfo.Name.Replace(fileInfo.Extension, "") + "-" + DateTime.Now.Ticks.ToString() + fileInfo.Extension;
-                                    File.Copy(fileInfo.FullName, ArchiveFile);
-                                    Log("Archive " + ArchiveFile);
-                                    arrSentMsgs.Add(EmlFile);
-                                }
-                                else
-                                {
-                                    File.Copy(fileInfo.FullName, ArchivePath + fileInfo.Name);
-                                    Log("Archive " + ArchivePath + fileInfo.Name);
-                                    arrSentMsgs.Add(EmlFile);
-                                }
+                                Directory.CreateDirectory(ArchivePath);
+                            }
+                            if (File.Exists(ArchivePath + fileInfo.Name))
+                            {
+                                string ArchiveFile = ArchivePath + fileInfo.Name.Replace(fileInfo.Extension, "") + "-" + DateTime.Now.Ticks.ToString() + fileInfo.Extension;
+                                File.Copy(fileInfo.FullName, ArchiveFile);
+                                Log("Archive " + ArchiveFile);
+                                arrSentMsgs.Add(EmlFile);
+                            }
+                            else
+                            {
+                                File.Copy(fileInfo.FullName, ArchivePath + fileInfo.Name);
+                                Log("Archive " + ArchivePath + fileInfo.Name);
+                                arrSentMsgs.Add(EmlFile);
                             }
                         }
                     }
